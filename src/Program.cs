@@ -85,8 +85,8 @@ internal static class Program
         var recreateOnDriftText = ArgHas(args, "--recreate") || ArgHas(args, "-r");
 
         var result = QueueProvisioner.EnsureTwoQueues(
-            sourcePrinterName: sourceName,
-            recreateOnDriftText: recreateOnDriftText
+            sourceQueueName: sourceName,
+            forceRecreate: recreateOnDriftText
         );
 
         Console.WriteLine(JsonSerializer.Serialize(result, JsonOpts));

@@ -121,6 +121,8 @@ internal static extern bool SetPrinterW(
     nint pPrinter,
     uint Command);
 
+    public const uint PRINTER_ATTRIBUTE_LOCAL = 0x00000040;
+
     [DllImport("winspool.drv", CharSet = CharSet.Unicode, SetLastError = true)]
     internal static extern nint AddPrinterW(string? pName, uint Level, nint pPrinter);
 
@@ -167,6 +169,27 @@ internal static extern bool SetPrinterW(
         uint Type,
         byte[] pData,
         uint cbData);
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct PRINTER_ENUM_VALUES
+    {
+        public nint pValueName; // LPWSTR
+        public uint cbValueName;
+        public uint dwType;
+        public nint pData;
+        public uint cbData;
+    }
+
+    // EnumPrinterDataExW returns Win32 error code in DWORD; the buffer holds the PRINTER_ENUM_VALUES
+    // array followed by the names and data it points to.
+    [DllImport("winspool.drv", CharSet = CharSet.Unicode, SetLastError = true)]
+    internal static extern uint EnumPrinterDataExW(
+        nint hPrinter,
+        string pKeyName,
+        nint pEnumValues,
+        uint cbEnumValues,
+        out uint pcbEnumValues,
+        out uint pnEnumValues);
 
     // ------------------------------------------------------------
     // Printer properties (DEVMODE negotiation)
