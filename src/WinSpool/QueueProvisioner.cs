@@ -240,8 +240,11 @@ internal static class QueueProvisioner
         if (existing != null)
         {
             var markers = PrinterDataReader.ReadAliveMarkers(queueName);
+            // A key made before the source moved to another driver or port no longer matches,
+            // so the source queue name marker recognises the queue as well.
             var markersMatch = markers.AliveManaged
-                && string.Equals(markers.AlivePhysicalKey, alivePhysicalKey, StringComparison.OrdinalIgnoreCase)
+                && (string.Equals(markers.AlivePhysicalKey, alivePhysicalKey, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(markers.AliveSourceQueueName, sourceQueueName, StringComparison.OrdinalIgnoreCase))
                 && string.Equals(markers.AliveMode, mode, StringComparison.OrdinalIgnoreCase);
 
             var expectedDriverMatch = string.Equals(existing.DriverName, driverName, StringComparison.OrdinalIgnoreCase)

@@ -57,6 +57,23 @@ public class RuleTests
     }
 
     [Fact]
+    public void SourceMovedToAnotherPort_RebuildsItsManagedQueues()
+    {
+        using var spool = new Spool();
+        spool.Run("ensure-two-queues", "--source", "Office Laser");
+        var info = Path.Combine(spool.PrinterDir("Office Laser"), "info");
+        File.WriteAllText(info, File.ReadAllText(info).Replace("port=LPT1:", "port=USB004"));
+
+        var (exit, json) = spool.Run("ensure-two-queues", "--source", "Office Laser");
+
+        Assert.Equal(0, exit);
+        Assert.True(json.GetProperty("success").GetBoolean());
+        var (_, queue) = spool.Run("queue-info", "--queue", "Alive Standard: Office Laser");
+        Assert.Equal("USB004", queue.GetProperty("portName").GetString());
+        Assert.Equal(json.GetProperty("alivePhysicalKey").GetString(), queue.GetProperty("alivePhysicalKey").GetString());
+    }
+
+    [Fact]
     public void Adapter_IsChosenByDriverName()
     {
         using var spool = new Spool();
