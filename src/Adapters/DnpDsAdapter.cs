@@ -72,9 +72,10 @@ namespace AlivePrintSpooler.Adapters
             // PrintTicket: psf:Feature[@name contains "DocumentCUTTERCONTROL"] / psf:Option
             // The UserPrintTicket is checked before the DefaultPrintTicket.
             var userCut = TryVerifyCutterControlViaUserPrintTicket(queueName, enabled: false);
-            // A ticket check that fails, including on a mismatch, is not final. The next source is
-            // tried, and if every source fails the result is "unsupported".
-            if (userCut.Success) return userCut;
+            // A mismatch on the user ticket is final, since that ticket is what the user prints
+            // with. Any other failure is not: the next source is tried, and if every source fails
+            // the result is "unsupported".
+            if (userCut.Success || userCut.Error == "mismatch") return userCut;
 
             var ticket = TryVerifyCutterControlViaDefaultPrintTicket(queueName, enabled: false);
             if (ticket.Success) return ticket;
@@ -104,7 +105,7 @@ namespace AlivePrintSpooler.Adapters
             // PrintTicket: psf:Feature[@name contains "DocumentCUTTERCONTROL"] / psf:Option
             // The UserPrintTicket is checked before the DefaultPrintTicket.
             var userCut = TryVerifyCutterControlViaUserPrintTicket(queueName, enabled: true);
-            if (userCut.Success) return userCut;
+            if (userCut.Success || userCut.Error == "mismatch") return userCut;
 
             var ticket = TryVerifyCutterControlViaDefaultPrintTicket(queueName, enabled: true);
             if (ticket.Success) return ticket;

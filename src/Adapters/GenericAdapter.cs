@@ -280,10 +280,12 @@ public sealed class GenericAdapter : IDriverAdapter
             using var queue = server.GetPrintQueue(queueName);
 
             // Prefer DefaultPrintTicket, but fall back to UserPrintTicket since we
-            // sometimes set defaults per-user (no-admin).
+            // sometimes set defaults per-user (no-admin). A mismatch on the user ticket is the
+            // result, since that ticket is what the user prints with.
             var def = TryVerifyGenericCutterFromPrintTicket(queue.DefaultPrintTicket, expectEnabled);
-            if (def.Success) return def;
-            return TryVerifyGenericCutterFromPrintTicket(queue.UserPrintTicket, expectEnabled);
+            var user = TryVerifyGenericCutterFromPrintTicket(queue.UserPrintTicket, expectEnabled);
+            if (def.Success && user.Error != "mismatch") return def;
+            return user;
         }
         catch (Exception ex)
         {

@@ -108,17 +108,18 @@ namespace AlivePrintSpooler.Adapters
         }
 
         /// <summary>
-        /// Checks the default ticket first, then the user ticket. Either one matching is enough.
+        /// Checks the default ticket first, then the user ticket. Either one matching is enough,
+        /// unless the user ticket, which is what the user prints with, shows the other mode.
         /// Standard mode passes when neither ticket yields a usable feature, mirroring
         /// ConfigureCutter.
         /// </summary>
         private static AdapterVerifyResult VerifyCutter(string queueName, bool enabled)
         {
             var result = TryVerifyCutterViaPrintTicket(queueName, enabled, useDefault: true);
-            if (result.Success) return result;
-
-            // Fallback: check user ticket too
+            // Check the user ticket too
             var userResult = TryVerifyCutterViaPrintTicket(queueName, enabled, useDefault: false);
+            if (userResult.Error == "mismatch") return userResult;
+            if (result.Success) return result;
             if (userResult.Success) return userResult;
 
             if (enabled)

@@ -111,14 +111,14 @@ public sealed class MitsubishiAdapter : IDriverAdapter
     }
 
     /// <summary>
-    /// The user ticket is checked before the default ticket. A mismatch on the user ticket still
-    /// lets the default ticket decide the result.
+    /// The user ticket is checked before the default ticket. A mismatch on the user ticket is the
+    /// result, since that ticket is what the user prints with.
     /// </summary>
     private static AdapterVerifyResult VerifyCutter(string queueName, bool expectedEnabled)
     {
         // Try UserPrintTicket
         var res = TryVerifyCutterViaPrintTicket(queueName, expectedEnabled, useDefault: false);
-        if (res.Success) return res;
+        if (res.Success || res.Error == "mismatch") return res;
 
         // Try DefaultPrintTicket
         var res2 = TryVerifyCutterViaPrintTicket(queueName, expectedEnabled, useDefault: true);

@@ -74,6 +74,37 @@ public class RuleTests
     }
 
     [Fact]
+    public void UserTicketInTheOtherMode_FailsVerificationWhateverTheDefaultTicketSays()
+    {
+        using var spool = new Spool();
+
+        foreach (var (source, userTicket) in new[]
+        {
+            ("DNP DS620", "<psf:Feature name=\"ns0000:DocumentCUTTERCONTROL\"><psf:Option name=\"ns0000:CUT_2INCH\" /></psf:Feature>"),
+            ("Mitsubishi CP-D70DW", "<psf:Feature name=\"psk:PageMediaSize\"><psf:Option name=\"ns0000:5x15x2\" /></psf:Feature>"),
+            ("HiTi P525L", "<psf:Feature name=\"psk:PageMediaSize\"><psf:Option name=\"psk:2x6x2\" /></psf:Feature>")
+        })
+        {
+            spool.Run("ensure-two-queues", "--source", source);
+            File.WriteAllText(Path.Combine(spool.PrinterDir("Alive Standard: " + source), "user.xml"), TicketHead + userTicket + "</psf:PrintTicket>");
+
+            var (exit, json) = spool.Run("ensure-two-queues", "--source", source);
+
+            Assert.Equal(2, exit);
+            Assert.Equal("standard-verify-failed", json.GetProperty("errorCode").GetString());
+        }
+
+        // The generic adapter verifies strips only: a strips default ticket with a standard user ticket.
+        File.WriteAllText(Path.Combine(spool.PrinterDir("Office Laser"), "default.xml"), TicketHead + "<psf:Feature name=\"psk:JobCutter\"><psf:Option name=\"psk:Cut2Inch\" /></psf:Feature></psf:PrintTicket>");
+        File.WriteAllText(Path.Combine(spool.PrinterDir("Office Laser"), "user.xml"), TicketHead + "<psf:Feature name=\"psk:JobCutter\"><psf:Option name=\"psk:CutStandard\" /></psf:Feature></psf:PrintTicket>");
+
+        var (genericExit, generic) = spool.Run("verify-strips", "--queue", "Office Laser", "--driver", "Generic PCL Laser");
+
+        Assert.Equal(2, genericExit);
+        Assert.Equal("Cutter option=psk:CutStandard", generic.GetProperty("details").GetString());
+    }
+
+    [Fact]
     public void Adapter_IsChosenByDriverName()
     {
         using var spool = new Spool();
