@@ -99,10 +99,6 @@ internal static class ExactPrinter
                 return result;
             }
 
-            // PrinterSettings.Copies is a short, so the count is clamped to 32767 before the cast
-            // to avoid wraparound.
-            printDoc.PrinterSettings.Copies = (short)Math.Clamp(result.Copies, 1, 32767);
-
             // Try applying DevModePerUser raw bytes
             bool appliedDevMode = false;
             // Blobs under 128 bytes are skipped, matching the same minimum used when reading the
@@ -207,6 +203,11 @@ internal static class ExactPrinter
                 result.DevModeSource = "printer-settings";
                 Console.Error.WriteLine($"[ExactPrinter] Using PrinterSettings defaults for '{queueName}' (no DevModePerUser or PrintTicket available)");
             }
+
+            // PrinterSettings.Copies is a short, so the count is clamped to 32767 before the cast
+            // to avoid wraparound. It is set after the DEVMODE, whose own copy count SetHdevmode
+            // takes over.
+            printDoc.PrinterSettings.Copies = (short)Math.Clamp(result.Copies, 1, 32767);
 
             // Diagnostic: check what cutter option ended up being applied (after DEVMODE set)
             if (appliedDevMode)
