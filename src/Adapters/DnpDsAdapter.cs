@@ -615,7 +615,7 @@ namespace AlivePrintSpooler.Adapters
 
         private static void SetQueueUserDevMode(string queueName, nint pDevMode)
         {
-            // Use PRINTER_INFO_8 (per-user). Requires document access (valid pDevMode).
+            // Use PRINTER_INFO_9 (per-user). Requires document access (valid pDevMode).
             var defs = new NativeMethods.PRINTER_DEFAULTS
             {
                 DesiredAccess = NativeMethods.PRINTER_ACCESS_USE,
@@ -630,18 +630,18 @@ namespace AlivePrintSpooler.Adapters
 
             try
             {
-                var info8 = new NativeMethods.PRINTER_INFO_8 { pDevMode = pDevMode };
-                var size = System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.PRINTER_INFO_8>();
+                var info9 = new NativeMethods.PRINTER_INFO_9 { pDevMode = pDevMode };
+                var size = System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.PRINTER_INFO_9>();
                 var buf = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
                 try
                 {
-                    System.Runtime.InteropServices.Marshal.StructureToPtr(info8, buf, false);
+                    System.Runtime.InteropServices.Marshal.StructureToPtr(info9, buf, false);
                     // The spooler reads the DEVMODE through the pointer inside buf, so pDevMode
                     // must stay valid until SetPrinterW returns. The caller releases it
                     // afterwards.
-                    if (!NativeMethods.SetPrinterW(hPrinter, 8, buf, 0))
+                    if (!NativeMethods.SetPrinterW(hPrinter, 9, buf, 0))
                     {
-                        throw new InvalidOperationException($"SetPrinter(PRINTER_INFO_8) failed: {NativeMethods.GetLastErrorMessage(queueName)}");
+                        throw new InvalidOperationException($"SetPrinter(PRINTER_INFO_9) failed: {NativeMethods.GetLastErrorMessage(queueName)}");
                     }
                 }
                 finally
@@ -657,7 +657,7 @@ namespace AlivePrintSpooler.Adapters
 
         private static void SetQueueDefaultDevMode(string queueName, nint pDevMode)
         {
-            // Use PRINTER_INFO_9 (global default devmode).
+            // Use PRINTER_INFO_8 (global default devmode).
             // Requires ADMINISTER access for writing.
             const uint PRINTER_ACCESS_ADMINISTER = 0x00000004;
             const uint PRINTER_ACCESS_USE = 0x00000008;
@@ -676,15 +676,15 @@ namespace AlivePrintSpooler.Adapters
 
             try
             {
-                var info9 = new NativeMethods.PRINTER_INFO_9 { pDevMode = pDevMode };
-                var size = System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.PRINTER_INFO_9>();
+                var info8 = new NativeMethods.PRINTER_INFO_8 { pDevMode = pDevMode };
+                var size = System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.PRINTER_INFO_8>();
                 var buf = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
                 try
                 {
-                    System.Runtime.InteropServices.Marshal.StructureToPtr(info9, buf, false);
-                    if (!NativeMethods.SetPrinterW(hPrinter, 9, buf, 0))
+                    System.Runtime.InteropServices.Marshal.StructureToPtr(info8, buf, false);
+                    if (!NativeMethods.SetPrinterW(hPrinter, 8, buf, 0))
                     {
-                        throw new InvalidOperationException($"SetPrinter(PRINTER_INFO_9) failed: {NativeMethods.GetLastErrorMessage(queueName)}");
+                        throw new InvalidOperationException($"SetPrinter(PRINTER_INFO_8) failed: {NativeMethods.GetLastErrorMessage(queueName)}");
                     }
                 }
                 finally
@@ -864,15 +864,15 @@ namespace AlivePrintSpooler.Adapters
                         throw new InvalidOperationException("DocumentProperties failed");
                     }
 
-                    var info9 = new NativeMethods.PRINTER_INFO_9 { pDevMode = buf };
-                    var size = System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.PRINTER_INFO_9>();
+                    var info8 = new NativeMethods.PRINTER_INFO_8 { pDevMode = buf };
+                    var size = System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.PRINTER_INFO_8>();
                     var buf2 = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
                     try
                     {
-                        System.Runtime.InteropServices.Marshal.StructureToPtr(info9, buf2, false);
-                        if (!NativeMethods.SetPrinterW(hPrinter, 9, buf2, 0))
+                        System.Runtime.InteropServices.Marshal.StructureToPtr(info8, buf2, false);
+                        if (!NativeMethods.SetPrinterW(hPrinter, 8, buf2, 0))
                         {
-                            throw new InvalidOperationException($"SetPrinter(PRINTER_INFO_9) failed: {NativeMethods.GetLastErrorMessage(queueName)}");
+                            throw new InvalidOperationException($"SetPrinter(PRINTER_INFO_8) failed: {NativeMethods.GetLastErrorMessage(queueName)}");
                         }
                     }
                     finally

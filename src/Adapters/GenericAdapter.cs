@@ -236,8 +236,8 @@ public sealed class GenericAdapter : IDriverAdapter
     }
 
     /// <summary>
-    /// This opens the printer with use access only. Level 8 sets the per-user default DEVMODE, in
-    /// contrast to level 9 used by SetQueueDefaultDevMode. The temporary struct buffer and the
+    /// This opens the printer with use access only. Level 9 sets the per-user default DEVMODE, in
+    /// contrast to level 8 used by SetQueueDefaultDevMode. The temporary struct buffer and the
     /// printer handle are released even when SetPrinter throws.
     /// </summary>
     private static void SetQueueUserDevMode(string queueName, nint pDevMode)
@@ -253,13 +253,13 @@ public sealed class GenericAdapter : IDriverAdapter
 
         try
         {
-            var info8 = new NativeMethods.PRINTER_INFO_8 { pDevMode = pDevMode };
-            nint p = Marshal.AllocHGlobal(Marshal.SizeOf<NativeMethods.PRINTER_INFO_8>());
+            var info9 = new NativeMethods.PRINTER_INFO_9 { pDevMode = pDevMode };
+            nint p = Marshal.AllocHGlobal(Marshal.SizeOf<NativeMethods.PRINTER_INFO_9>());
             try
             {
-                Marshal.StructureToPtr(info8, p, false);
-                if (!NativeMethods.SetPrinterW(hPrinter, 8, p, 0))
-                    throw new InvalidOperationException("SetPrinter(PRINTER_INFO_8) failed: " + NativeMethods.GetLastErrorMessage(queueName));
+                Marshal.StructureToPtr(info9, p, false);
+                if (!NativeMethods.SetPrinterW(hPrinter, 9, p, 0))
+                    throw new InvalidOperationException("SetPrinter(PRINTER_INFO_9) failed: " + NativeMethods.GetLastErrorMessage(queueName));
             }
             finally
             {
@@ -375,7 +375,7 @@ public sealed class GenericAdapter : IDriverAdapter
     }
 
     /// <summary>
-    /// Level 9 sets the queue's global default DEVMODE, so the printer must be opened with
+    /// Level 8 sets the queue's global default DEVMODE, so the printer must be opened with
     /// administer rights. OpenPrinter or SetPrinter failures throw with the last-error text, which
     /// lets callers test for "Access is denied".
     /// </summary>
@@ -394,14 +394,14 @@ public sealed class GenericAdapter : IDriverAdapter
 
         try
         {
-            var info9 = new NativeMethods.PRINTER_INFO_9 { pDevMode = pDevMode };
-            nint p = Marshal.AllocHGlobal(Marshal.SizeOf<NativeMethods.PRINTER_INFO_9>());
+            var info8 = new NativeMethods.PRINTER_INFO_8 { pDevMode = pDevMode };
+            nint p = Marshal.AllocHGlobal(Marshal.SizeOf<NativeMethods.PRINTER_INFO_8>());
             try
             {
-                Marshal.StructureToPtr(info9, p, false);
-                if (!NativeMethods.SetPrinterW(hPrinter, 9, p, 0))
+                Marshal.StructureToPtr(info8, p, false);
+                if (!NativeMethods.SetPrinterW(hPrinter, 8, p, 0))
                 {
-                    throw new InvalidOperationException("SetPrinter(PRINTER_INFO_9) failed: " + NativeMethods.GetLastErrorMessage(queueName));
+                    throw new InvalidOperationException("SetPrinter(PRINTER_INFO_8) failed: " + NativeMethods.GetLastErrorMessage(queueName));
                 }
             }
             finally

@@ -1009,16 +1009,16 @@ namespace AlivePrintSpooler.Adapters
 
             try
             {
-                var info9 = new NativeMethods.PRINTER_INFO_9 { pDevMode = pDevMode };
-                // Level 9 carries only a DEVMODE pointer. The struct is copied to unmanaged memory
+                var info8 = new NativeMethods.PRINTER_INFO_8 { pDevMode = pDevMode };
+                // Level 8 carries only a DEVMODE pointer. The struct is copied to unmanaged memory
                 // for the call and freed right after, while the DEVMODE itself stays owned by the
                 // caller.
-                var ptr = Marshal.AllocHGlobal(Marshal.SizeOf<NativeMethods.PRINTER_INFO_9>());
+                var ptr = Marshal.AllocHGlobal(Marshal.SizeOf<NativeMethods.PRINTER_INFO_8>());
                 try
                 {
-                    Marshal.StructureToPtr(info9, ptr, false);
-                    if (!NativeMethods.SetPrinterW(hPrinter, 9, ptr, 0))
-                        throw new InvalidOperationException($"SetPrinter(PRINTER_INFO_9) failed: {NativeMethods.GetLastErrorMessage(queueName)}");
+                    Marshal.StructureToPtr(info8, ptr, false);
+                    if (!NativeMethods.SetPrinterW(hPrinter, 8, ptr, 0))
+                        throw new InvalidOperationException($"SetPrinter(PRINTER_INFO_8) failed: {NativeMethods.GetLastErrorMessage(queueName)}");
                 }
                 finally
                 {

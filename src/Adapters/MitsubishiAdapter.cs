@@ -359,7 +359,7 @@ public sealed class MitsubishiAdapter : IDriverAdapter
                 }
                 catch (Exception setEx)
                 {
-                    // SetPrinter with PRINTER_INFO_9 needs admin for live queues.
+                    // SetPrinter with PRINTER_INFO_8 needs admin for live queues.
                     // Fall back to UserPrintTicket path.
                     var setMsg = setEx.Message ?? setEx.ToString();
                     if (setMsg.Contains("Access is denied", StringComparison.OrdinalIgnoreCase))
@@ -763,19 +763,19 @@ public sealed class MitsubishiAdapter : IDriverAdapter
 
         try
         {
-            var info9 = new NativeMethods.PRINTER_INFO_9 { pDevMode = pDevMode };
-            // PRINTER_INFO_9 is marshalled into unmanaged memory because SetPrinterW takes a
+            var info8 = new NativeMethods.PRINTER_INFO_8 { pDevMode = pDevMode };
+            // PRINTER_INFO_8 is marshalled into unmanaged memory because SetPrinterW takes a
             // pointer. The buffer is freed whether or not the call succeeds.
-            var size = System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.PRINTER_INFO_9>();
+            var size = System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.PRINTER_INFO_8>();
             var buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
             try
             {
-                System.Runtime.InteropServices.Marshal.StructureToPtr(info9, buffer, false);
-                // Level 9 sets the per-user default DEVMODE for the opened printer. The pointer
+                System.Runtime.InteropServices.Marshal.StructureToPtr(info8, buffer, false);
+                // Level 8 sets the global default DEVMODE for the opened printer. The pointer
                 // must stay valid for this call, so the caller releases it only afterwards.
-                if (!NativeMethods.SetPrinterW(hPrinter, 9, buffer, 0))
+                if (!NativeMethods.SetPrinterW(hPrinter, 8, buffer, 0))
                 {
-                    throw new InvalidOperationException("SetPrinter(PRINTER_INFO_9) failed: " + NativeMethods.GetLastErrorMessage(queueName));
+                    throw new InvalidOperationException("SetPrinter(PRINTER_INFO_8) failed: " + NativeMethods.GetLastErrorMessage(queueName));
                 }
             }
             finally

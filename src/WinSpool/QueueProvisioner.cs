@@ -397,7 +397,7 @@ internal static class QueueProvisioner
     }
 
     /// <summary>
-    /// Sets the queue's default DEVMODE through PRINTER_INFO_9 with the source bytes copied
+    /// Sets the queue's default DEVMODE through PRINTER_INFO_8 with the source bytes copied
     /// unchanged. The native copy lives only until SetPrinterW returns.
     /// </summary>
     private static void SetQueueDevMode(string queueName, byte[] devModeBytes)
@@ -419,13 +419,13 @@ internal static class QueueProvisioner
             var pDevMode = Marshal.AllocHGlobal(devModeBytes.Length);
             Marshal.Copy(devModeBytes, 0, pDevMode, devModeBytes.Length);
 
-            var info9 = new NativeMethods.PRINTER_INFO_9 { pDevMode = pDevMode };
-            var ptr = Marshal.AllocHGlobal(Marshal.SizeOf<NativeMethods.PRINTER_INFO_9>());
-            Marshal.StructureToPtr(info9, ptr, fDeleteOld: false);
+            var info8 = new NativeMethods.PRINTER_INFO_8 { pDevMode = pDevMode };
+            var ptr = Marshal.AllocHGlobal(Marshal.SizeOf<NativeMethods.PRINTER_INFO_8>());
+            Marshal.StructureToPtr(info8, ptr, fDeleteOld: false);
             try
             {
-                if (!NativeMethods.SetPrinterW(hPrinter, 9, ptr, 0))
-                    throw new InvalidOperationException("SetPrinter(PRINTER_INFO_9) failed: " + NativeMethods.GetLastErrorMessage(queueName));
+                if (!NativeMethods.SetPrinterW(hPrinter, 8, ptr, 0))
+                    throw new InvalidOperationException("SetPrinter(PRINTER_INFO_8) failed: " + NativeMethods.GetLastErrorMessage(queueName));
             }
             finally
             {
