@@ -126,10 +126,11 @@ namespace AlivePrintSpooler.Adapters
             var source = InferSourceQueueName(queueName);
             if (!string.IsNullOrWhiteSpace(source))
             {
-                // For the cut mode, DocumentCUTTERCONTROL is set in the source queue's UserPrintTicket,
+                // For either mode, DocumentCUTTERCONTROL is set in the source queue's UserPrintTicket,
                 // then that DEVMODE snapshot (with dmDeviceName patched) is copied into DevModePerUser
-                // for the alive queue.
-                var bytes = enabled ? GetSnapshotBytesForSourceCutter(source, enabled: true) : GetSnapshotBytesForSourceDefault(source);
+                // for the alive queue. Standard mode takes the source's default snapshot only when
+                // that gives none.
+                var bytes = enabled ? GetSnapshotBytesForSourceCutter(source, enabled: true) : GetSnapshotBytesForSourceCutter(source, enabled: false) ?? GetSnapshotBytesForSourceDefault(source);
                 // The 128-byte floor means the snapshot is long enough for the 64-byte name patch.
                 // A null or shorter snapshot skips the per-user write and falls through to the
                 // print-ticket path.

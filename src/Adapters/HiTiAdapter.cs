@@ -60,7 +60,7 @@ namespace AlivePrintSpooler.Adapters
             {
                 var bytes = enabled
                     ? GetSnapshotBytesForSourceCutter(source!, enabled: true)
-                    : GetSnapshotBytesForSourceDefault(source!);
+                    : GetSnapshotBytesForSourceCutter(source!, enabled: false) ?? GetSnapshotBytesForSourceDefault(source!);
 
                 // A snapshot under 128 bytes is treated as missing, and the code falls through to
                 // the ticket strategies without error. A failed registry write also falls through.

@@ -58,7 +58,7 @@ public sealed class MitsubishiAdapter : IDriverAdapter
         {
             var bytes = enabled
                 ? GetSnapshotBytesForSourceCutter(sourceQueueName, enabled: true)
-                : GetSnapshotBytesForSourceDefault(sourceQueueName);
+                : GetSnapshotBytesForSourceCutter(sourceQueueName, enabled: false) ?? GetSnapshotBytesForSourceDefault(sourceQueueName);
 
             // The snapshot has to be at least 128 bytes before it is patched and stored. A null or
             // shorter buffer skips the per-user path and falls through to the print-ticket
