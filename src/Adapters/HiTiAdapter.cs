@@ -721,9 +721,9 @@ namespace AlivePrintSpooler.Adapters
                     {
                         var id   = Marshal.ReadInt16(papers, i * sizeof(short));
                         // Paper names fill the full 64-char slot with no terminator when the name
-                        // is that long. Reading a fixed 64 chars and then trimming the NULs covers
-                        // both the full and the padded case.
-                        var name = Marshal.PtrToStringUni(names + i * 128, 64)?.TrimEnd('\0').Trim() ?? "";
+                        // is that long. Reading a fixed 64 chars and then cutting at the first NUL
+                        // covers both the full and the terminated case.
+                        var name = Marshal.PtrToStringUni(names + i * 128, 64)?.Split('\0')[0].Trim() ?? "";
                         // The size arrives as a POINT in tenths of a millimetre: x is the width
                         // and y is the height.
                         var w    = Marshal.ReadInt32(sizes, i * sizeof(int) * 2);
