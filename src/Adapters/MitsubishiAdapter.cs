@@ -448,6 +448,7 @@ public sealed class MitsubishiAdapter : IDriverAdapter
             
             // Search for any Feature with strip-like options
             var allFeatures = doc.Descendants().Where(e => e.Name.LocalName.Equals("Feature", StringComparison.OrdinalIgnoreCase) && e.Attribute("name") != null).ToList();
+            string? commitError = null;
             
             foreach (var feature in allFeatures)
             {
@@ -466,6 +467,7 @@ public sealed class MitsubishiAdapter : IDriverAdapter
                         var opt = feature.Descendants().FirstOrDefault(e => e.Name.LocalName.Equals("Option", StringComparison.OrdinalIgnoreCase));
                         if (opt != null)
                         {
+                            var previous = opt.Attribute("name")?.Value;
                             opt.SetAttributeValue("name", desired);
 
                             var updatedXml = doc.Declaration == null 
@@ -481,16 +483,18 @@ public sealed class MitsubishiAdapter : IDriverAdapter
                                 
                                 return new AdapterRunResult { Success = true, Details = $"Mitsubishi cutter set via generic feature '{featureName}': {desired}" };
                             }
-                            catch
+                            catch (Exception exc)
                             {
-                                // Try next feature
+                                // Try next feature, with this one's option put back
+                                opt.SetAttributeValue("name", previous);
+                                commitError = exc.Message;
                             }
                         }
                     }
                 }
             }
 
-            return new AdapterRunResult { Success = false, Error = "unsupported", Details = "No cutter/strip feature found" };
+            return new AdapterRunResult { Success = false, Error = commitError == null ? "unsupported" : "commit-failed", Details = commitError ?? "No cutter/strip feature found" };
         }
         catch (Exception exc)
         {
