@@ -818,8 +818,7 @@ namespace AlivePrintSpooler.Adapters
 
         /// <summary>
         /// This deliberately includes broad names such as paper type, media type and layout, since
-        /// drivers may put the cut choice there. Because "DIV" is matched on its own, the
-        /// DIVIDE/UNDIVIDE clause never narrows the result.
+        /// drivers may put the cut choice there. UNDIVIDE does not count as a DIV or DIVIDE match.
         /// </summary>
         private static bool IsCutterFeatureName(string name)
         {
@@ -829,7 +828,7 @@ namespace AlivePrintSpooler.Adapters
                    upper.Contains("CUT_") ||
                    upper.Contains("_CUT") ||
                    (upper.Contains("DIVIDE") && !upper.Contains("UNDIVIDE")) ||
-                   upper.Contains("DIV") ||
+                   (upper.Contains("DIV") && !upper.Contains("UNDIVIDE")) ||
                    upper.Contains("STRIP") ||
                    upper.Contains("PAPERTYPE") ||
                    upper.Contains("PAPER_TYPE") ||

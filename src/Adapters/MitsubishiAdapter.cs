@@ -594,7 +594,7 @@ public sealed class MitsubishiAdapter : IDriverAdapter
             u.Contains("CUTTER") || u.Contains("CUTTERCONTROL") ||
             u.Contains("CUT_") || u.Contains("_CUT") ||
             (u.Contains("DIVIDE") && !u.Contains("UNDIVIDE")) ||
-            u.Contains("DIV") ||
+            (u.Contains("DIV") && !u.Contains("UNDIVIDE")) ||
             u.Contains("STRIP") ||
             u.Contains("PAPERSIZE") || u.Contains("PAPER_SIZE") || u.Contains("PAGEMEDIASIZE") || u.Contains("MEDIASIZE") || u.Contains("MEDIA_SIZE") ||
             u.Contains("PAPERTYPE") || u.Contains("PAPER_TYPE") || u.Contains("MEDIATYPE") || u.Contains("MEDIA_TYPE") || u.Contains("PAGEMEDIATYPE") ||
