@@ -205,7 +205,7 @@ static unsigned char *load_devmode(const char *name, size_t *len)
     if (dm && *len >= 72) return dm;
     free(dm);
     dm = calloc(1, 220);
-    WCHAR device[64];
+    WCHAR device[64] = {0};
     put_utf16(device, name);
     device[31] = 0;
     memcpy(dm, device, 62);
