@@ -82,11 +82,11 @@ internal static class Program
             return Fail("missing-arg", "Missing required --source \"PrinterName\"");
 
         // The flag is a bare switch with no value; its presence alone turns recreation on.
-        var recreateOnDriftText = ArgHas(args, "--recreate") || ArgHas(args, "-r");
+        var forceRecreate = ArgHas(args, "--recreate") || ArgHas(args, "-r");
 
         var result = QueueProvisioner.EnsureTwoQueues(
             sourceQueueName: sourceName,
-            forceRecreate: recreateOnDriftText
+            forceRecreate: forceRecreate
         );
 
         Console.WriteLine(JsonSerializer.Serialize(result, JsonOpts));
