@@ -660,12 +660,9 @@ namespace AlivePrintSpooler.Adapters
         {
             // Use PRINTER_INFO_8 (global default devmode).
             // Requires ADMINISTER access for writing.
-            const uint PRINTER_ACCESS_ADMINISTER = 0x00000004;
-            const uint PRINTER_ACCESS_USE = 0x00000008;
-
             var defs = new NativeMethods.PRINTER_DEFAULTS
             {
-                DesiredAccess = PRINTER_ACCESS_ADMINISTER | PRINTER_ACCESS_USE,
+                DesiredAccess = NativeMethods.PRINTER_ACCESS_ADMINISTER | NativeMethods.PRINTER_ACCESS_USE,
                 pDatatype = IntPtr.Zero,
                 pDevMode = IntPtr.Zero
             };
@@ -828,12 +825,9 @@ namespace AlivePrintSpooler.Adapters
 
         private static void RefreshDefaultDevMode(string queueName)
         {
-            const uint PRINTER_ACCESS_ADMINISTER = 0x00000004;
-            const uint PRINTER_ACCESS_USE = 0x00000008;
-
             var defs = new NativeMethods.PRINTER_DEFAULTS
             {
-                DesiredAccess = PRINTER_ACCESS_ADMINISTER | PRINTER_ACCESS_USE,
+                DesiredAccess = NativeMethods.PRINTER_ACCESS_ADMINISTER | NativeMethods.PRINTER_ACCESS_USE,
                 pDatatype = IntPtr.Zero,
                 pDevMode = IntPtr.Zero
             };

@@ -758,8 +758,7 @@ public sealed class MitsubishiAdapter : IDriverAdapter
 
     private static void SetQueueDefaultDevMode(string queueName, IntPtr pDevMode)
     {
-        // PRINTER_ACCESS_USE | PRINTER_ACCESS_ADMINISTER
-        var defaults = new NativeMethods.PRINTER_DEFAULTS { DesiredAccess = 12u };
+        var defaults = new NativeMethods.PRINTER_DEFAULTS { DesiredAccess = NativeMethods.PRINTER_ACCESS_ADMINISTER | NativeMethods.PRINTER_ACCESS_USE };
         if (!NativeMethods.OpenPrinterW(queueName, out var hPrinter, ref defaults))
         {
             throw new InvalidOperationException("OpenPrinter failed: " + NativeMethods.GetLastErrorMessage(queueName));
