@@ -60,7 +60,7 @@ internal static class ExactPrinter
             return result;
         }
 
-        // Step 1: Debug - read PrintTicket XML and parse cutter option for diagnostics
+        // Read PrintTicket XML and parse cutter option for diagnostics
         try
         {
             // Cutter lookup here is diagnostic only; any failure is swallowed so printing still
@@ -78,10 +78,10 @@ internal static class ExactPrinter
         {
         }
 
-        // Step 2: Read DevModePerUser raw bytes from registry
+        // Read DevModePerUser raw bytes from registry
         byte[]? devModeBytes = TryReadDevModePerUser(queueName);
 
-        // Step 3: Configure BOTH on PrintDocument (DocumentPrinterSettings + PageSettings)
+        // Configure BOTH on PrintDocument (DocumentPrinterSettings + PageSettings)
         try
         {
             using var printDoc = new PrintDocument();
@@ -207,7 +207,7 @@ internal static class ExactPrinter
             // PrinterSettings.Copies is a short, so the count is clamped to 32767 before the cast
             // to avoid wraparound. It is set after the DEVMODE, whose own copy count SetHdevmode
             // takes over.
-            printDoc.PrinterSettings.Copies = (short)Math.Clamp(result.Copies, 1, 32767);
+            printDoc.PrinterSettings.Copies = (short)Math.Clamp(result.Copies, 1, short.MaxValue);
 
             // Diagnostic: check what cutter option ended up being applied (after DEVMODE set)
             if (appliedDevMode)
@@ -362,15 +362,12 @@ internal static class ExactPrinter
 
         try
         {
-            nuint currentGlobalSize = GlobalSize(hDevMode);
-            ulong currentSize = currentGlobalSize.ToUInt64();
-
             // A handle smaller than the source blob is swapped for a zeroed one of exactly the
             // blob size, so the copy cannot overrun the buffer.
-            if (currentSize < (ulong)devModeBytes.Length)
+            if (GlobalSize(hDevMode) < (nuint)devModeBytes.Length)
             {
                 GlobalFree(hDevMode);
-                hDevMode = GlobalAlloc(GMEM_MOVEABLE | GMEM_ZEROINIT, (UIntPtr)(ulong)devModeBytes.Length);
+                hDevMode = GlobalAlloc(GMEM_MOVEABLE | GMEM_ZEROINIT, (nuint)devModeBytes.Length);
                 if (hDevMode == IntPtr.Zero)
                 {
                     throw new InvalidOperationException("GlobalAlloc failed for DEVMODE");
