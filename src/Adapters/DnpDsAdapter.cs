@@ -166,20 +166,20 @@ namespace AlivePrintSpooler.Adapters
             }
 
             // Fallback: try DefaultPrintTicket on OEM cutter feature (may be denied without admin).
-            var ur = TrySetCutterControlViaDefaultPrintTicket(queueName, enabled: enabled);
-            if (ur.Success)
+            var ticketResult = TrySetCutterControlViaDefaultPrintTicket(queueName, enabled: enabled);
+            if (ticketResult.Success)
             {
-                return ur;
+                return ticketResult;
             }
             // The fallbacks below run only when the print ticket has no cutter feature. A denial
             // or any other ticket failure is returned as is.
-            if (ur.Error == "access-denied")
+            if (ticketResult.Error == "access-denied")
             {
-                return ur;
+                return ticketResult;
             }
-            if (ur.Error != "unsupported")
+            if (ticketResult.Error != "unsupported")
             {
-                return ur;
+                return ticketResult;
             }
 
             // This is the last resort: the setting is written directly into driver data and then
@@ -268,7 +268,7 @@ namespace AlivePrintSpooler.Adapters
                 var xml = PrintTicketToXml(q.UserPrintTicket);
                 // This holds the source's original UserPrintTicket XML so it can be restored after
                 // the snapshot is taken. An empty ticket is never restored.
-                var originalUserId = xml;
+                var originalUserXml = xml;
                 if (string.IsNullOrWhiteSpace(xml))
                 {
                     xml = PrintTicketToXml(q.DefaultPrintTicket);
@@ -320,9 +320,9 @@ namespace AlivePrintSpooler.Adapters
                 // Restore UserPrintTicket to original state.
                 try
                 {
-                    if (!string.IsNullOrWhiteSpace(originalUserId))
+                    if (!string.IsNullOrWhiteSpace(originalUserXml))
                     {
-                        var orig = originalUserId;
+                        var orig = originalUserXml;
                         idx = orig.IndexOf('<');
                         if (idx > 0) orig = orig.Substring(idx);
                         using var ms2 = new MemoryStream(Encoding.UTF8.GetBytes(orig));

@@ -885,9 +885,9 @@ namespace AlivePrintSpooler.Adapters
             if (enabled)
             {
                 // Strip mode: prefer a 2INCH option, then any strip option
-                var dnp = options.FirstOrDefault(o =>
+                var twoInch = options.FirstOrDefault(o =>
                     o.name.Contains("2INCH", StringComparison.OrdinalIgnoreCase)).name;
-                if (!string.IsNullOrWhiteSpace(dnp)) return dnp;
+                if (!string.IsNullOrWhiteSpace(twoInch)) return twoInch;
                 return options.FirstOrDefault(o => IsStripOption(o.name)).name;
             }
             else

@@ -90,8 +90,8 @@ public sealed class MitsubishiAdapter : IDriverAdapter
         if (result.Error == "access-denied") return result;
 
         // Strategy 2: Try any ticket feature containing cutter-like options
-        var result2 = TrySetGenericCutterFeature(queueName, enabled);
-        if (result2.Success) return result2;
+        var genericResult = TrySetGenericCutterFeature(queueName, enabled);
+        if (genericResult.Success) return genericResult;
 
         if (enabled)
         {
@@ -117,12 +117,12 @@ public sealed class MitsubishiAdapter : IDriverAdapter
     private static AdapterVerifyResult VerifyCutter(string queueName, bool expectedEnabled)
     {
         // Try UserPrintTicket
-        var res = TryVerifyCutterViaPrintTicket(queueName, expectedEnabled, useDefault: false);
-        if (res.Success || res.Error == "mismatch") return res;
+        var userResult = TryVerifyCutterViaPrintTicket(queueName, expectedEnabled, useDefault: false);
+        if (userResult.Success || userResult.Error == "mismatch") return userResult;
 
         // Try DefaultPrintTicket
-        var res2 = TryVerifyCutterViaPrintTicket(queueName, expectedEnabled, useDefault: true);
-        if (res2.Success) return res2;
+        var defaultResult = TryVerifyCutterViaPrintTicket(queueName, expectedEnabled, useDefault: true);
+        if (defaultResult.Success) return defaultResult;
 
         // If no cutter feature found, we can't verify — report as unsupported
         if (expectedEnabled)
