@@ -216,7 +216,7 @@ namespace AlivePrintSpooler.Adapters
                 var markers = PrinterDataReader.ReadAliveMarkers(queueName);
                 if (!string.IsNullOrWhiteSpace(markers.AliveSourceQueueName))
                 {
-                    return markers.AliveSourceQueueName!.Trim();
+                    return markers.AliveSourceQueueName.Trim();
                 }
             }
             catch

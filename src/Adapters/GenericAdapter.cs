@@ -30,7 +30,7 @@ public sealed class GenericAdapter : IDriverAdapter
         var source = InferSourceQueueName(queueName);
         if (!string.IsNullOrWhiteSpace(source))
         {
-            var srcJobBytes = GetSnapshotBytesForSourceCutter(source!, enabled: true);
+            var srcJobBytes = GetSnapshotBytesForSourceCutter(source, enabled: true);
             // Anything shorter than 128 bytes is skipped. That is enough to hold dmDeviceName, so
             // the 64-byte name patch below has room, and it keeps short or garbage snapshots out
             // of the registry.
@@ -423,7 +423,7 @@ public sealed class GenericAdapter : IDriverAdapter
             var m = WinSpool.PrinterDataReader.ReadAliveMarkers(queueName);
             // The stored marker takes precedence over the queue name. Errors reading it are
             // ignored so the name convention can still apply.
-            if (!string.IsNullOrWhiteSpace(m.AliveSourceQueueName)) return m.AliveSourceQueueName!.Trim();
+            if (!string.IsNullOrWhiteSpace(m.AliveSourceQueueName)) return m.AliveSourceQueueName.Trim();
         }
         catch { }
 
@@ -544,8 +544,7 @@ public sealed class GenericAdapter : IDriverAdapter
             // gives null rather than an exception.
             var val = pi.Descendants().FirstOrDefault(e => e.Name.LocalName.Equals("Value", StringComparison.OrdinalIgnoreCase))?.Value ?? "";
             if (string.IsNullOrWhiteSpace(val)) return null;
-            var cleaned = val.Trim();
-            return Convert.FromBase64String(cleaned);
+            return Convert.FromBase64String(val.Trim());
         }
         catch
         {

@@ -59,8 +59,8 @@ namespace AlivePrintSpooler.Adapters
             if (!string.IsNullOrWhiteSpace(source))
             {
                 var bytes = enabled
-                    ? GetSnapshotBytesForSourceCutter(source!, enabled: true)
-                    : GetSnapshotBytesForSourceCutter(source!, enabled: false) ?? GetSnapshotBytesForSourceDefault(source!);
+                    ? GetSnapshotBytesForSourceCutter(source, enabled: true)
+                    : GetSnapshotBytesForSourceCutter(source, enabled: false) ?? GetSnapshotBytesForSourceDefault(source);
 
                 // A snapshot under 128 bytes is treated as missing, and the code falls through to
                 // the ticket strategies without error. A failed registry write also falls through.
@@ -147,7 +147,7 @@ namespace AlivePrintSpooler.Adapters
             {
                 var markers = WinSpool.PrinterDataReader.ReadAliveMarkers(queueName);
                 if (!string.IsNullOrWhiteSpace(markers.AliveSourceQueueName))
-                    return markers.AliveSourceQueueName!.Trim();
+                    return markers.AliveSourceQueueName.Trim();
             }
             catch { }
 
@@ -198,7 +198,6 @@ namespace AlivePrintSpooler.Adapters
                 using var src = ps.GetPrintQueue(sourceQueueName);
 
                 var existingUser = PrintTicketToXml(src.UserPrintTicket);
-                var userToRestore = existingUser;
 
                 var xml = existingUser;
                 // With no user ticket on the source, the default ticket is used as the base. There
@@ -245,16 +244,15 @@ namespace AlivePrintSpooler.Adapters
 
                 // The snapshot is read before the restore, while the source still holds the
                 // modified ticket.
-                var captured = PrintTicketToXml(src.UserPrintTicket);
-                var snap = TryExtractDevModeSnapshotBytes(captured);
+                var snap = TryExtractDevModeSnapshotBytes(PrintTicketToXml(src.UserPrintTicket));
 
                 // Restore the source queue UserPrintTicket to what it was before we modified it.
                 try
                 {
-                    if (!string.IsNullOrWhiteSpace(userToRestore))
+                    if (!string.IsNullOrWhiteSpace(existingUser))
                     {
-                        int ridx = userToRestore.IndexOf('<');
-                        string restore = ridx > 0 ? userToRestore.Substring(ridx) : userToRestore;
+                        int ridx = existingUser.IndexOf('<');
+                        string restore = ridx > 0 ? existingUser.Substring(ridx) : existingUser;
                         using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(restore)))
                         {
                             src.UserPrintTicket = new PrintTicket(ms);

@@ -181,8 +181,7 @@ public sealed class MitsubishiAdapter : IDriverAdapter
         {
             using var server = new PrintServer();
             using var q = server.GetPrintQueue(sourceQueueName);
-            var ticket = q.DefaultPrintTicket;
-            var xml = PrintTicketToXml(ticket);
+            var xml = PrintTicketToXml(q.DefaultPrintTicket);
             return TryExtractDevModeSnapshotBytes(xml);
         }
         catch
@@ -205,14 +204,13 @@ public sealed class MitsubishiAdapter : IDriverAdapter
             if (string.IsNullOrWhiteSpace(baseXml))
                 baseXml = PrintTicketToXml(q.DefaultPrintTicket);
 
-            var cleaned = baseXml;
             // Anything before the first '<' is dropped so XDocument.Parse starts at markup. A
             // leading byte-order mark is one such prefix. A string that already starts with '<' is
             // left as is.
-            var lt = cleaned.IndexOf('<');
-            if (lt > 0) cleaned = cleaned.Substring(lt);
+            var lt = baseXml.IndexOf('<');
+            if (lt > 0) baseXml = baseXml.Substring(lt);
 
-            var doc = XDocument.Parse(cleaned);
+            var doc = XDocument.Parse(baseXml);
             var cutter = FindCutterFeature(doc) ?? FindAnyFeatureWithStripOptions(doc);
             if (cutter == null) return null;
 
@@ -243,9 +241,7 @@ public sealed class MitsubishiAdapter : IDriverAdapter
 
             // The ticket is read back after Commit so the snapshot comes from what the driver
             // accepted, not from the XML that was sent.
-            var updated = q.UserPrintTicket;
-            var updatedXml2 = PrintTicketToXml(updated);
-            var bytes = TryExtractDevModeSnapshotBytes(updatedXml2);
+            var bytes = TryExtractDevModeSnapshotBytes(PrintTicketToXml(q.UserPrintTicket));
 
             // The original user ticket is restored only when one was read at the start. A failed
             // restore does not affect the returned bytes.
@@ -279,9 +275,7 @@ public sealed class MitsubishiAdapter : IDriverAdapter
         {
             using var server = new PrintServer();
             using var queue = server.GetPrintQueue(queueName);
-            var ticket = queue.DefaultPrintTicket;
-            
-            var xml = PrintTicketToXml(ticket);
+            var xml = PrintTicketToXml(queue.DefaultPrintTicket);
             if (string.IsNullOrWhiteSpace(xml))
             {
                 return new AdapterRunResult { Success = false, Error = "unsupported", Details = "DefaultPrintTicket not available" };
@@ -433,9 +427,7 @@ public sealed class MitsubishiAdapter : IDriverAdapter
         {
             using var server = new PrintServer();
             using var queue = server.GetPrintQueue(queueName);
-            var ticket = queue.DefaultPrintTicket;
-            
-            var xml = PrintTicketToXml(ticket);
+            var xml = PrintTicketToXml(queue.DefaultPrintTicket);
             if (string.IsNullOrWhiteSpace(xml))
             {
                 return new AdapterRunResult { Success = false, Error = "unsupported", Details = "DefaultPrintTicket not available" };
@@ -548,9 +540,8 @@ public sealed class MitsubishiAdapter : IDriverAdapter
             }
             else
             {
-                var isStrip = IsStripOption(optName);
-                var expectedStandard = !isStrip;
-                return new AdapterVerifyResult { Success = expectedStandard, Error = expectedStandard ? null : "mismatch", Details = $"Cutter option={optName}" };
+                var isStandard = !IsStripOption(optName);
+                return new AdapterVerifyResult { Success = isStandard, Error = isStandard ? null : "mismatch", Details = $"Cutter option={optName}" };
             }
         }
         catch (Exception exc)
