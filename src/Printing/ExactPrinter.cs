@@ -81,7 +81,7 @@ internal static class ExactPrinter
         // Read DevModePerUser raw bytes from registry
         byte[]? devModeBytes = TryReadDevModePerUser(queueName);
 
-        // Configure BOTH on PrintDocument (DocumentPrinterSettings + PageSettings)
+        // Configure BOTH on PrintDocument (PrinterSettings + DefaultPageSettings)
         try
         {
             using var printDoc = new PrintDocument();
@@ -122,7 +122,7 @@ internal static class ExactPrinter
 
             // If DevModePerUser registry key is missing or its bytes could not be applied,
             // convert the queue's PrintTicket (UserPrintTicket first, DefaultPrintTicket
-            // as backup) to a real DEVMODE via winspool's ConvertPrintTicketToDevMode and
+            // as backup) to a real DEVMODE via prntvpt's PTConvertPrintTicketToDevMode and
             // apply it via PrinterSettings.SetHdevmode.
             // Without this, the print pipeline silently runs on PrinterSettings defaults.
             if (!appliedDevMode)
