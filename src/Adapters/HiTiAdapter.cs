@@ -151,15 +151,15 @@ namespace AlivePrintSpooler.Adapters
             }
             catch { }
 
-            const string prefStd = "Alive Standard:";
-            const string prefStr = "Alive Strips:";
-            if (queueName.StartsWith(prefStd, StringComparison.OrdinalIgnoreCase))
+            const string standardPrefix = "Alive Standard:";
+            const string stripsPrefix = "Alive Strips:";
+            if (queueName.StartsWith(standardPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 var idx = queueName.IndexOf(':');
                 if (idx >= 0 && idx + 1 < queueName.Length)
                     return queueName.Substring(idx + 1).Trim();
             }
-            if (queueName.StartsWith(prefStr, StringComparison.OrdinalIgnoreCase))
+            if (queueName.StartsWith(stripsPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 var idx = queueName.IndexOf(':');
                 if (idx >= 0 && idx + 1 < queueName.Length)
